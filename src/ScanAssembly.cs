@@ -26,7 +26,7 @@ namespace lornetro
             "assembly_postprocessing", "assembly_sunshafts", "assembly_guiutils", "gui_framework",
             "SoftReferenceableAssets", "Splatform", "PlayFab", "com.rlabrecque.steamworks.net", "steamworks",
             "ConnectorSteamworks", "Newtonsoft.Json", "YamlDotNet", "ServerSync", "Jotunn", "SoftReference",
-            "lornetro", "Anonymously Hosted", "MMHOOK", "DOTween", "Splatform"
+            "lornetro", "Anonymously Hosted", "MMHOOK", "DOTween", "Splatform", "HarmonySharedState"
         };
 
         // Prefixes any mod could claim by name; they don't vouch for an in-memory assembly.
