@@ -18,7 +18,6 @@ public class Terminal
 
     public class ConsoleCommand
     {
-        public readonly string Command, Description;
         private readonly Action<ConsoleEventArgs> _action;
 
         // Registers the command by name; the flags steer checks of the game's that this stand-in does not make.
@@ -26,8 +25,6 @@ public class Terminal
             bool onlyServer, bool isSecret, bool allowInDevBuild, bool remoteCommand, object optionsFetcher,
             bool alwaysRefreshTabOptions, bool onlyAdmin, bool allowInDedicated)
         {
-            Command = command;
-            Description = description;
             _action = action;
             commands[command] = this;
         }
@@ -118,7 +115,7 @@ public class OfferingBowl : MonoBehaviour
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft, Center }
+    public enum MessageType { Center }
 
     public static MessageHud instance = new MessageHud();
 

@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     // Game seconds; the host advances it each frame, tests may set it.
     public static class Time
@@ -53,7 +53,7 @@ namespace UnityEngine
         public Transform transform = new Transform();
         public bool activeSelf { get; private set; } = true;
 
-        public GameObject(string name = "GameObject") { this.name = name; }
+        public GameObject(string name) { this.name = name; }
 
         public void SetActive(bool value) { activeSelf = value; }
 
