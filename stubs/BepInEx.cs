@@ -123,10 +123,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             var entry = new ConfigEntry<T>(this, defaultValue) { Section = section, Key = key, Description = description };
-            if (_read.TryGetValue(section + "." + key, out string text))
-            {
-                try { entry.Text = text; } catch (Exception) { }
-            }
+            ApplyRead(entry);
             _entries.Add(entry);
             Save();
             return entry;
@@ -146,13 +143,14 @@ namespace BepInEx.Configuration
                     else if (eq > 0 && !line.StartsWith("#")) _read[section + "." + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
                 }
             }
-            foreach (ConfigEntryBase e in _entries)
-            {
-                if (_read.TryGetValue(e.Section + "." + e.Key, out string text))
-                {
-                    try { e.Text = text; } catch (Exception) { }
-                }
-            }
+            foreach (ConfigEntryBase e in _entries) ApplyRead(e);
+        }
+
+        // A value the file holds replaces the entry's; one that does not parse is ignored.
+        private void ApplyRead(ConfigEntryBase e)
+        {
+            if (!_read.TryGetValue(e.Section + "." + e.Key, out string text)) return;
+            try { e.Text = text; } catch (Exception) { }
         }
 
         internal void Save()
