@@ -183,8 +183,11 @@ namespace lornetro
             {
                 if (!live.Contains(s.PeerUid)) { Sessions.Remove(s.PeerUid); continue; }
 
-                if (!s.Verified && now - s.JoinTime > handshakeTimeout)
+                // Each verdict that keeps the peer is applied once: the time-out once a session,
+                // the missed heartbeats once until a beat resets MissedHeartbeats.
+                if (!s.Verified && !s.TimedOut && now - s.JoinTime > handshakeTimeout)
                 {
+                    s.TimedOut = true;
                     Apply(s, new Verdict.Result
                     {
                         Type = "MissingCompanion", Action = Config.ActMissingCompanion.Value, Confidence = "single",
@@ -192,8 +195,9 @@ namespace lornetro
                     });
                     continue;
                 }
-                if (s.Verified && now - s.LastHeartbeat > deadline)
+                if (s.Verified && s.MissedHeartbeats == 0 && now - s.LastHeartbeat > deadline)
                 {
+                    s.MissedHeartbeats = Config.MaxMissedHeartbeats.Value + 1;
                     Apply(s, new Verdict.Result
                     {
                         Type = "HeartbeatFail", Action = Config.ActHeartbeatFail.Value, Confidence = "single",

@@ -15,6 +15,7 @@ namespace lornetro
         internal float LastHeartbeat;
         internal int MissedHeartbeats;
         internal bool Verified;
+        internal bool TimedOut;
 
         internal bool AnnounceOnce(string type, string detail) => _announced.Add(type + "|" + detail);
         internal int LastCounter = -1;

@@ -49,6 +49,32 @@ namespace tests
         }
 
         [Fact]
+        public void A_verdict_that_keeps_the_peer_is_applied_once_by_Tick_until_it_beats_again()
+        {
+            Config.ActMissingCompanion.Value = Config.Action.Log;
+            Config.ActHeartbeatFail.Value = Config.Action.Log;
+            try
+            {
+                long silent = Host.Join("Silent", "s-2");
+                ZRoutedRpc.instance.m_pending.Clear();
+                long quiet = Host.Verified("Quiet", "q-2");
+                for (int i = 0; i < 3; i++) Host.Frame(Plugin.Role.Server, 41f);
+                Assert.NotNull(Host.Net.GetPeer(silent));
+                Assert.Single(Host.Violations.Split('\n'), l => l.Contains("s-2\tSilent\tMissingCompanion\tsingle\tLog"));
+                Assert.Single(Host.Violations.Split('\n'), l => l.Contains("q-2\tQuiet\tHeartbeatFail\tsingle\tLog"));
+                Host.Frame(Plugin.Role.Client, 10f);
+                Host.Pump(quiet);
+                Host.Frame(Plugin.Role.Server, 41f);
+                Assert.Equal(2, Host.Violations.Split('\n').Count(l => l.Contains("q-2\tQuiet\tHeartbeatFail\tsingle\tLog")));
+            }
+            finally
+            {
+                Config.ActMissingCompanion.Value = Config.Action.Kick;
+                Config.ActHeartbeatFail.Value = Config.Action.Kick;
+            }
+        }
+
+        [Fact]
         public void Transport_drops_another_wire_version()
         {
             var body = new ZPackage();
