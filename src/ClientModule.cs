@@ -120,7 +120,7 @@ namespace lornetro
                 int count = inner.ReadInt();
                 string[] sigs = new string[count];
                 // Signatures are applied only after all of them are read. A failure later in the
-                // packet is swallowed, and any fields assigned before it keep their new values.
+                // packet is logged, and any fields assigned before it keep their new values.
                 for (int i = 0; i < count; i++)
                 {
                     sigs[i] = inner.ReadString();
@@ -137,8 +137,9 @@ namespace lornetro
                 Plugin.Log.LogInfo($"[{"lornetro"}] received {count} signatures; " +
                     $"anti-anim-cancel={(AntiAnimCancel.Enabled ? "on" : "off")} ({AntiAnimCancel.RecoveryWindow:0.##}s).");
             }
-            catch
+            catch (Exception e)
             {
+                Plugin.Log.LogWarning("[lornetro] bad config push: " + e.Message);
             }
         }
 
