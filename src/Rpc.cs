@@ -15,7 +15,7 @@ namespace lornetro
         /// Sent as the first byte of every body; a receiver with a different value drops the whole
         /// packet, so both sides must be built with the same number.
         /// </summary>
-        private const byte WireVersion = 5;
+        private const byte WireVersion = Protocol.WireVersion;
 
         private static bool s_registered;
 
@@ -26,10 +26,10 @@ namespace lornetro
             if (s_registered) return;
             // Nothing to register on yet; a later call retries because the flag stays false.
             if (ZRoutedRpc.instance == null) return;
-            ZRoutedRpc.instance.Register<ZPackage>("talravik_gpsync_a", OnClientToServer);
-            ZRoutedRpc.instance.Register<ZPackage>("talravik_gpsync_b", OnServerToClient);
+            ZRoutedRpc.instance.Register<ZPackage>(Protocol.RpcClientToServer, OnClientToServer);
+            ZRoutedRpc.instance.Register<ZPackage>(Protocol.RpcServerToClient, OnServerToClient);
             s_registered = true;
-            Plugin.Log.LogInfo($"[{Plugin.ModName}] transport registered (talravik_gpsync_a, talravik_gpsync_b).");
+            Plugin.Log.LogInfo($"[{Plugin.ModName}] transport registered ({Protocol.RpcClientToServer}, {Protocol.RpcServerToClient}).");
         }
 
         // Allows registration again on a fresh session.
@@ -44,7 +44,7 @@ namespace lornetro
             if (z == null || _getServerPeerID == null) return;
             long serverUid = (long)_getServerPeerID.Invoke(z, null);
             ZPackage pkg = Build(type, writeBody, key);
-            z.InvokeRoutedRPC(serverUid, "talravik_gpsync_a", pkg);
+            z.InvokeRoutedRPC(serverUid, Protocol.RpcClientToServer, pkg);
         }
 
         internal static void SendToClient(long peerUid, Protocol.MsgType type, Action<ZPackage> writeBody, byte[] key = null)
@@ -53,7 +53,7 @@ namespace lornetro
             // Zero is not a valid peer; such calls do nothing.
             if (z == null || peerUid == 0) return;
             ZPackage pkg = Build(type, writeBody, key);
-            z.InvokeRoutedRPC(peerUid, "talravik_gpsync_b", pkg);
+            z.InvokeRoutedRPC(peerUid, Protocol.RpcServerToClient, pkg);
         }
 
         // Writes the body, then the HMAC tag computed over it with the given key.
