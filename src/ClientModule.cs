@@ -59,18 +59,16 @@ namespace lornetro
             }
         }
 
-        // Payload: nonce, server public key, key string.
+        // Payload: nonce, salt, identity.
         internal static void OnNonce(ZPackage inner)
         {
             try
             {
-                // The read order must match the server's write order: nonce, server public key,
-                // then key string.
+                // The read order must match the server's write order: nonce, salt, then identity.
                 byte[] nonce = inner.ReadByteArray();
-                byte[] serverPub = inner.ReadByteArray();
-                string stealthKey = inner.ReadString();
-                var sessionKey = Crypto.DeriveSessionKey(nonce, serverPub, stealthKey);
-                SessionKey = sessionKey;
+                byte[] salt = inner.ReadByteArray();
+                string identity = inner.ReadString();
+                SessionKey = Crypto.DeriveSessionKey(nonce, salt, identity);
             }
             catch (Exception e)
             {

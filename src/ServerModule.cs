@@ -68,7 +68,7 @@ namespace lornetro
             var worlds = new List<string>();
             try
             {
-                inner.ReadByteArray(); // MAC
+                inner.ReadByteArray(); // self hash
                 int np = inner.ReadInt();
                 for (int i = 0; i < np; i++)
                 {
