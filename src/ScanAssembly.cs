@@ -53,7 +53,7 @@ namespace lornetro
                 {
                     BaseUnityPlugin bup = pi?.Instance;
                     if (bup == null) continue;
-                    Assembly asm = ((object)bup).GetType().Assembly;
+                    Assembly asm = bup.GetType().Assembly;
                     // Keyed by name, so if two plugins share an assembly name the last one seen
                     // wins.
                     map[asm.GetName().Name] = asm;
@@ -74,7 +74,7 @@ namespace lornetro
                 {
                     BaseUnityPlugin bup = pi?.Instance;
                     if (bup != null)
-                        names.Add(((object)bup).GetType().Assembly.GetName().Name);
+                        names.Add(bup.GetType().Assembly.GetName().Name);
                 }
             }
             catch { }
@@ -152,7 +152,7 @@ namespace lornetro
                 foreach (MonoBehaviour mb in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
                 {
                     if (mb == null) continue;
-                    Assembly asm = ((object)mb).GetType().Assembly;
+                    Assembly asm = mb.GetType().Assembly;
                     // Only in-memory, non-GAC assemblies are considered; anything loaded from a
                     // file is skipped.
                     if (asm.IsDynamic || IsGac(asm) || !string.IsNullOrEmpty(Loc(asm))) continue;
@@ -167,7 +167,7 @@ namespace lornetro
                     // Caps the examples at five; the sorted set also drops duplicate
                     // type-on-object entries.
                     if (examples.Count < 5)
-                        examples.Add(((object)mb).GetType().Name + " on '" + mb.gameObject.name + "'");
+                        examples.Add(mb.GetType().Name + " on '" + mb.gameObject.name + "'");
                 }
                 foreach (KeyValuePair<string, SortedSet<string>> kv in byAssembly)
                     outList.Add(new Verdict.Finding { Cat = Protocol.FindingCat.OrphanBehaviour, Detail = "unowned component(s) from in-memory assembly '" + kv.Key + "': " + string.Join(", ", kv.Value) });
@@ -187,7 +187,7 @@ namespace lornetro
                 {
                     BaseUnityPlugin bup = kv.Value?.Instance;
                     if (bup == null) continue;
-                    if (string.Equals(((object)bup).GetType().Assembly.GetName().Name, asmName, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(bup.GetType().Assembly.GetName().Name, asmName, StringComparison.OrdinalIgnoreCase))
                         return "mod '" + (kv.Value.Metadata?.Name ?? asmName) + "' (" + kv.Key + ")";
                 }
                 foreach (KeyValuePair<string, PluginInfo> kv in Chainloader.PluginInfos)
@@ -196,7 +196,7 @@ namespace lornetro
                     if (bup == null) continue;
                     try
                     {
-                        foreach (AssemblyName an in ((object)bup).GetType().Assembly.GetReferencedAssemblies())
+                        foreach (AssemblyName an in bup.GetType().Assembly.GetReferencedAssemblies())
                             if (string.Equals(an.Name, asmName, StringComparison.OrdinalIgnoreCase))
                                 return "dependency of mod '" + (kv.Value.Metadata?.Name ?? kv.Key) + "' (" + kv.Key + ")";
                     }
