@@ -266,8 +266,8 @@ namespace lornetro
         /// Unlike IsTrustedInMemory, every prefix counts here, name-only ones included, since
         /// patches from file-backed libraries are expected.
         /// </summary>
-        private static bool IsAllowed(string name, HashSet<string> plugins) =>
-            plugins.Contains(name) || GoodPrefixes.Any(pre => name.StartsWith(pre, StringComparison.OrdinalIgnoreCase));
+        private static bool IsAllowed(string name, HashSet<string> allowed) =>
+            allowed.Contains(name) || GoodPrefixes.Any(pre => name.StartsWith(pre, StringComparison.OrdinalIgnoreCase));
 
         private static void CollectInjectedAssemblies(List<Verdict.Finding> outList)
         {
