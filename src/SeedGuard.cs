@@ -25,7 +25,7 @@ namespace lornetro
                 // too.
                 string head = text.TrimStart().Split(new[] { ' ' }, 2)[0].ToLowerInvariant();
                 if (head != "printseeds") return true;
-                try { (Console.instance as Terminal)?.AddString("lornetro: 'printseeds' is disabled on this server."); }
+                try { Console.instance?.AddString("lornetro: 'printseeds' is disabled on this server."); }
                 catch { }
                 return false; // suppress the command
             }
