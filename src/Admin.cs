@@ -29,8 +29,7 @@ namespace lornetro
             {
                 new Terminal.ConsoleCommand("lanvaro", "lornetro admin: status|list|reload|allow|sig|kick|ban",
                     (Terminal.ConsoleEventArgs args) => {
-                        string[] a = args.Args;
-                        args.Context?.AddString(Execute(a));
+                        args.Context?.AddString(Execute(args.Args));
                     },
                     false, false, false, false, false, false, null, false, false, true);
                 _registered = true;

@@ -104,8 +104,8 @@ namespace lornetro
             // Resets the timer so the first heartbeat follows one full BeatInterval after the
             // manifest.
             _lastBeat = Time.time;
-            Plugin.Log.LogInfo(string.Format("[{0}] manifest sent ({1} mods, {2} findings, {3} known worlds).",
-                "lornetro", plugins.Count, findings.Count, worlds.Length));
+            Plugin.Log.LogInfo(string.Format("[lornetro] manifest sent ({0} mods, {1} findings, {2} known worlds).",
+                plugins.Count, findings.Count, worlds.Length));
         }
 
         // S2C config push: Signatures, AntiAnimCancel, DungeonBuild (restrict + allowed
@@ -132,7 +132,7 @@ namespace lornetro
                 BossGuard.Enabled = inner.ReadBool();
                 BossGuard.Radius = inner.ReadSingle();
                 BossGuard.SetBlocked(inner.ReadString());
-                Plugin.Log.LogInfo($"[{"lornetro"}] received {count} signatures; " +
+                Plugin.Log.LogInfo($"[lornetro] received {count} signatures; " +
                     $"anti-anim-cancel={(AntiAnimCancel.Enabled ? "on" : "off")} ({AntiAnimCancel.RecoveryWindow:0.##}s).");
             }
             catch (Exception e)
@@ -221,8 +221,7 @@ namespace lornetro
             {
                 Plugin.Log.LogWarning("[lornetro] known-worlds read error: " + e.Message);
             }
-            var list = new List<string>(set);
-            return list.ToArray();
+            return set.ToArray();
         }
 
         private static void WriteFindings(ZPackage pkg, List<Verdict.Finding> findings)

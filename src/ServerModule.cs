@@ -156,8 +156,7 @@ namespace lornetro
             long ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             foreach (var f in findings)
             {
-                FindingCat cat = f.Cat;
-                string t = cat.ToString();
+                string t = f.Cat.ToString();
                 if (!IsAuditedType(t)) continue;
                 if (t == primary?.Type && f.Detail == primary.Detail) continue; // this one IS the act
                 if (!s.AnnounceOnce(t, f.Detail)) continue;
